@@ -15,7 +15,7 @@ internal static class WindowSizePreferences
         form.Load += (_, _) =>
         {
             var workingArea = Screen.FromControl(form).WorkingArea;
-            var size = Read(path, form.Size, form.DeviceDpi);
+            var size = Read(path, form.Size, DeviceDpi(form));
             // The minimum size is capped at the working area so a small screen can still fit the
             // form.
             form.MinimumSize = new Size(
@@ -31,9 +31,13 @@ internal static class WindowSizePreferences
             // When maximized or minimized, the restore size is saved so the next start does not
             // open at the maximized size.
             var sizeToSave = form.WindowState == FormWindowState.Normal ? form.Size : form.RestoreBounds.Size;
-            Write(path, sizeToSave, form.DeviceDpi);
+            Write(path, sizeToSave, DeviceDpi(form));
         };
     }
+
+    /// <summary>Mono's Windows Forms has no DeviceDpi; 96 stands in for it there.</summary>
+    private static int DeviceDpi(Form form) =>
+        typeof(Control).GetProperty("DeviceDpi")?.GetValue(form) is int dpi ? dpi : 96;
 
     internal static Size Fit(Size size, Size minimum, Size available) => new Size(
         Math.Clamp(size.Width, Math.Min(minimum.Width, available.Width), available.Width),

@@ -1,0 +1,3 @@
+namespace BrowserInterceptor;
+
+internal sealed record Browser(string Name, string ExecutablePath);
