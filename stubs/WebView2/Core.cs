@@ -41,6 +41,7 @@ public sealed class CoreWebView2Environment
         string? userDataFolder = null,
         CoreWebView2EnvironmentOptions? options = null)
     {
+        // The data folder is the caller's: it is created if need be and never deleted here.
         string folder = userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2StandIn");
         Directory.CreateDirectory(folder);
         return Task.FromResult(new CoreWebView2Environment(folder));
