@@ -28,8 +28,10 @@ public class SimpleBrowserTests
             Assert.Equal(site.Root + "one", addressBox.Text);
             string session = Assert.Single(Sessions().Except(sessionsBefore));
 
+            // Enter in the address box, as the box raises it.
             addressBox.Text = site.Root + "two";
-            toolbar.Items.Cast<ToolStripItem>().Single(item => item.Text == "Go").PerformClick();
+            typeof(ToolStripControlHost).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(addressBox, new object[] { new KeyEventArgs(Keys.Enter) });
             await Ui.WaitUntil(() => PageTitle(webView) == "Page two", "page two");
 
             addressBox.Text = "   ";
