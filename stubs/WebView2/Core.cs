@@ -37,14 +37,13 @@ public sealed class CoreWebView2Environment
     public string UserDataFolder { get; }
 
     public static Task<CoreWebView2Environment> CreateAsync(
-        string? browserExecutableFolder = null,
-        string? userDataFolder = null,
-        CoreWebView2EnvironmentOptions? options = null)
+        string? browserExecutableFolder,
+        string userDataFolder,
+        CoreWebView2EnvironmentOptions? options)
     {
         // The data folder is the caller's: it is created if need be and never deleted here.
-        string folder = userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2StandIn");
-        Directory.CreateDirectory(folder);
-        return Task.FromResult(new CoreWebView2Environment(folder));
+        Directory.CreateDirectory(userDataFolder);
+        return Task.FromResult(new CoreWebView2Environment(userDataFolder));
     }
 
     public CoreWebView2ContextMenuItem CreateContextMenuItem(string label, Stream? iconStream, CoreWebView2ContextMenuItemKind kind) =>

@@ -36,13 +36,14 @@ public class WebView2 : Control
 
     public bool CanGoForward => CoreWebView2?.CanGoForward ?? false;
 
-    public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+    public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
     {
         if (CoreWebView2 is null)
         {
-            CoreWebView2 = new CoreWebView2(environment ?? await CoreWebView2Environment.CreateAsync(), this);
+            CoreWebView2 = new CoreWebView2(environment, this);
             CoreWebView2.NavigationCompleted += (_, args) => NavigationCompleted?.Invoke(this, args);
         }
+        return Task.CompletedTask;
     }
 
     public void GoBack() => CoreWebView2?.GoBack();

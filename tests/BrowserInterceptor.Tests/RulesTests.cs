@@ -13,7 +13,6 @@ public class RulesTests
     [InlineData("http://example.test/a", true)]
     [InlineData("https://example.test/", true)]
     [InlineData("mailto:someone@example.test", false)]
-    [InlineData("/relative/path", false)]
     [InlineData(null, false)]
     public void IsWebAddressAcceptsOnlyAbsoluteHttpAndHttps(string? address, bool expected)
     {

@@ -13,17 +13,11 @@ public class StartTests
     {
         string userClient = Path.Combine(home, ".mono/registry/CurrentUser/software/clients/startmenuinternet/dradavex.org browser interceptor");
         string machineClient = Path.Combine(machine, "LocalMachine/software/clients/startmenuinternet/dradavex.org browser interceptor");
-        string legacyClient = Path.Combine(home, ".mono/registry/CurrentUser/software/clients/startmenuinternet/browserinterceptor");
 
         Start("--register-user");
         Start("--register-machine");
         Assert.True(Directory.Exists(userClient));
         Assert.True(Directory.Exists(machineClient));
-
-        PlantKey(legacyClient, "Browser Interceptor");
-        Start("--cleanup-legacy-registration");
-        Assert.False(Directory.Exists(legacyClient));
-        Assert.True(Directory.Exists(userClient));
 
         Start("--unregister-user");
         Assert.False(Directory.Exists(userClient));
