@@ -1,5 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using System.Text.RegularExpressions;
 
 namespace BrowserInterceptor;
 
@@ -145,7 +146,10 @@ internal sealed class PrivacyBrowserForm : Form
         }
 
         string trimmed = address.Trim();
-        if (Uri.TryCreate(trimmed, UriKind.Absolute, out Uri? absolute) && !string.IsNullOrWhiteSpace(absolute.Scheme))
+        // A host name with a port, such as "example.com:8080", would parse as a scheme, so it gets
+        // the https prefix too.
+        bool hostWithPort = Regex.IsMatch(trimmed, @"^[^:/?#]+:\d+([/?#]|$)");
+        if (!hostWithPort && Uri.TryCreate(trimmed, UriKind.Absolute, out Uri? absolute) && !string.IsNullOrWhiteSpace(absolute.Scheme))
         {
             return absolute.ToString();
         }

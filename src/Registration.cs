@@ -140,7 +140,7 @@ internal static class Registration
             process.WaitForExit();
             // An exit code of zero is not trusted alone; the machine-wide registration must also
             // be visible in the registry before success is reported.
-            return process.ExitCode == 0 && GetRegisteredScope() == InstallationScope.Machine;
+            return process.ExitCode == 0 && IsRegisteredInScope(InstallationScope.Machine);
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {

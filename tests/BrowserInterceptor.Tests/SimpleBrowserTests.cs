@@ -46,6 +46,9 @@ public class SimpleBrowserTests
             addressBox.Text = "example.test";
             toolbar.Items.Cast<ToolStripItem>().Single(item => item.Text == "Go").PerformClick();
             Assert.Equal("https://example.test/", webView.Source!.AbsoluteUri);
+            addressBox.Text = "example.test:8443/a";
+            toolbar.Items.Cast<ToolStripItem>().Single(item => item.Text == "Go").PerformClick();
+            Assert.Equal("https://example.test:8443/a", webView.Source!.AbsoluteUri);
 
             browser.Size = new Size(950, 640);
             browser.Close();
