@@ -26,8 +26,7 @@ internal sealed class PrivacyBrowserForm : Form
         Icon = AppAssets.LoadAppIcon();
 
         BuildLayout();
-        // The null third argument is passed as given.
-        WindowSizePreferences.Attach(this, "privacy-browser", null);
+        WindowSizePreferences.Attach(this, "privacy-browser");
     }
 
     protected override async void OnShown(EventArgs e)

@@ -108,8 +108,7 @@ internal static class Program
 
             // Runs on every normal start, before the picker opens.
             Registration.CleanupLegacyCurrentUserRegistration();
-            Form form = new BrowserPickerForm(GetTarget(args));
-            Application.Run(form);
+            Application.Run(new BrowserPickerForm(GetTarget(args)));
             return 0;
         }
         catch (Exception ex)
