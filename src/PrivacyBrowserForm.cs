@@ -117,7 +117,7 @@ internal sealed class PrivacyBrowserForm : Form
         {
             MessageBox.Show(
                 "Microsoft WebView2 Runtime is required for the DRADAVEX.ORG Simple Browser. Install WebView2 Runtime from Microsoft, then try again.",
-                "DRADAVEX.ORG Browser Interceptor",
+                Registration.AppName,
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error);
             Close();

@@ -16,7 +16,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         // An explicit app ID keeps this process's taskbar grouping separate from other apps.
-        SetCurrentProcessExplicitAppUserModelID("DRADAVEX.ORG.BrowserInterceptor");
+        SetCurrentProcessExplicitAppUserModelID(Registration.AppId);
         ApplicationConfiguration.Initialize();
         try
         {
@@ -70,7 +70,7 @@ internal static class Program
             if (HasArgument(args, "--uninstall"))
             {
                 Registration.Uninstall(Registration.DetectInstallationScope());
-                MessageBox.Show("DRADAVEX.ORG Browser Interceptor has been unregistered.", "DRADAVEX.ORG Browser Interceptor", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("DRADAVEX.ORG Browser Interceptor has been unregistered.", Registration.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;
             }
 
@@ -113,7 +113,7 @@ internal static class Program
         }
         catch (Exception ex)
         {
-            MessageBox.Show($"DRADAVEX.ORG Browser Interceptor encountered a problem.\n\n{ex.Message}", "DRADAVEX.ORG Browser Interceptor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show($"DRADAVEX.ORG Browser Interceptor encountered a problem.\n\n{ex.Message}", Registration.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
     }
